@@ -127,8 +127,8 @@ namespace CatChecker.TestTier
 
                 //check if requested test data are avaible
                 if (((TestTierConfigurationEntry)resultSdu.data).testID == 0) {
-                    sdu.protocolCommand = TestTierServerProtocol.protocolCommands.NODATA;
-                    sdu.data = "Test is not configurated or does not exist!";
+                    resultSdu.protocolCommand = TestTierServerProtocol.protocolCommands.NODATA;
+                    resultSdu.data = "Test is not configurated or does not exist!";
                 }
 
                 service.sdu = resultSdu;
