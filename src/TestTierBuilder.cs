@@ -38,8 +38,8 @@ namespace CatChecker.TestTier
                    //if its a constraint test
                    else 
                    {
-                       //fetch parent test from build
-                       TestTierConfigurationEntry parentEntry = getItemFromBuildById(testEntry.constraintID,_testTierBuild);
+                       //fetch parent test from build, or from the configuration when it is listed after its child
+                       TestTierConfigurationEntry parentEntry = getItemFromBuildById(testEntry.constraintID,_testTierBuild) ?? getItemFromConfigurationListById(testEntry.constraintID);
 
                        //add new child
                        parentEntry.childTests.Add(testEntry);

@@ -61,7 +61,8 @@ namespace CatChecker.TestTier
 
                     try {
 
-                        if (!this._cSocket.Connected || this._clientHasSentBye) {
+                        //a readable socket without data is a client that has closed the connection without bye
+                        if (!this._cSocket.Connected || this._clientHasSentBye || (this._cSocket.Client.Poll(0, SelectMode.SelectRead) && this._cSocket.Client.Available == 0)) {
                             break;
                         }
 
@@ -123,10 +124,10 @@ namespace CatChecker.TestTier
 
                 TestTierServerProtocolServiceDataUnit resultSdu = new TestTierServerProtocolServiceDataUnit();
                 resultSdu.protocolCommand = TestTierServerProtocol.protocolCommands.TESTCONFIG;
-                resultSdu.data = _server.getTestConfigurationById((Convert.ToInt32(sdu.data.ToString()))).Clone();
+                resultSdu.data = _server.getTestConfigurationById((Convert.ToInt32(sdu.data.ToString())))?.Clone();
 
                 //check if requested test data are avaible
-                if (((TestTierConfigurationEntry)resultSdu.data).testID == 0) {
+                if (resultSdu.data == null || ((TestTierConfigurationEntry)resultSdu.data).testID == 0) {
                     resultSdu.protocolCommand = TestTierServerProtocol.protocolCommands.NODATA;
                     resultSdu.data = "Test is not configurated or does not exist!";
                 }

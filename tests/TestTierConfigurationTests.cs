@@ -36,7 +36,7 @@ namespace CatChecker.TestTier.Tests
         {
             TestTierConfiguration configuration = TestTierHelper.configure("buildertests",
                 "<test id='1' active='true' /><test id='4' active='true' />" +
-                "<test id='2' constraintID='1' active='true' /><test id='3' constraintID='2' active='true' />");
+                "<test id='3' constraintID='2' active='true' /><test id='2' constraintID='1' active='true' />");
             TestTierBuilder builder = new TestTierBuilder(configuration);
 
             Assert.Same(builder.getItemFromConfigurationListById(3), builder.getItemFromConfigurationListById(1).childTests[0].childTests[0]);

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
@@ -15,13 +16,12 @@ namespace CatChecker.TestTier.Tests
         public void answersTheProtocolOfATestProcess()
         {
             TestTierConfiguration configuration = TestTierHelper.configure("servertests",
-                "<test id='0' label='Zero' active='true' />" +
                 "<test id='1' label='Login' active='true' /><test id='2' label='Report' constraintID='1' active='true' />");
             TestTierServer server = TestTierHelper.startServer(configuration);
             List<int> loginResults = new List<int>();
             List<int> reportResults = new List<int>();
-            TestResultListener loginListener = new TestResultListener(configuration.configuratedTestList[1], result => loginResults.Add(result.testID));
-            TestResultListener reportListener = new TestResultListener(configuration.configuratedTestList[2], result => reportResults.Add(result.testID));
+            TestResultListener loginListener = new TestResultListener(configuration.configuratedTestList[0], result => loginResults.Add(result.testID));
+            TestResultListener reportListener = new TestResultListener(configuration.configuratedTestList[1], result => reportResults.Add(result.testID));
             server.registerTestResultListener(ref loginListener);
             server.registerTestResultListener(ref reportListener);
 
@@ -35,7 +35,7 @@ namespace CatChecker.TestTier.Tests
             Assert.IsType<TestSetup>(TestTierHelper.request(service, client, Commands.HELLO, null, Commands.CONFIG));
             TestTierConfigurationEntry entry = (TestTierConfigurationEntry)TestTierHelper.request(service, client, Commands.TESTDATA, 1, Commands.TESTCONFIG);
             Assert.Equal("Login", entry.label);
-            TestTierHelper.request(service, client, Commands.TESTDATA, 0, Commands.NODATA);
+            TestTierHelper.request(service, client, Commands.TESTDATA, 7, Commands.NODATA);
 
             Thread.Sleep(200);
             Assert.False(waiting.stream.DataAvailable);
@@ -47,6 +47,8 @@ namespace CatChecker.TestTier.Tests
             Assert.Empty(reportResults);
             TestResult waitedFor = (TestResult)waiting.getData(waitingClient, -1).data;
             Assert.Equal(1, waitedFor.testID);
+            //a test process may end without BYE
+            waitingClient.Close();
 
             //a unit announced by its size is read whole, though it comes in two parts
             TestTierServerProtocolServiceDataUnit sdu = new TestTierServerProtocolServiceDataUnit();
@@ -66,6 +68,8 @@ namespace CatChecker.TestTier.Tests
             TestTierHelper.request(service, client, Commands.CLOSE, null, Commands.CLOSEDA);
             TestTierHelper.request(service, client, Commands.BYE, null, Commands.BYEACK);
             Assert.Throws<IOException>(() => service.getData(client, -1));
+            Assert.DoesNotContain(IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections(),
+                connection => connection.LocalEndPoint.Port == server.tcpPort && connection.State == TcpState.CloseWait);
         }
 
         [Fact]
