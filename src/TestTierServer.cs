@@ -121,7 +121,7 @@ namespace CatChecker.TestTier
                     
                     //instantiate a dispatcher and let it handle incomming requests
                     TestTierServerDispatcher dp = new TestTierServerDispatcher(this, _dispatcherIdCounter);
-                    _activeDispatchers.Add(dp);
+                    this.addActiveDispatcher(dp);
                     dp.dispatchTcpConnection(this._tcpL.AcceptTcpClient());
                     _dispatcherIdCounter++;
                 
@@ -168,10 +168,15 @@ namespace CatChecker.TestTier
 
         //access a result entry in the result list by ID
         public TestResult getTestResultById(int testID) {
-            foreach (TestResult res in _recievedTestResults) {
-                if (res.testID.Equals(testID)) {
-                    return res;
+            TestTierServer.resultLockMutex.WaitOne();
+            try {
+                foreach (TestResult res in _recievedTestResults) {
+                    if (res.testID.Equals(testID)) {
+                        return res;
+                    }
                 }
+            } finally {
+                TestTierServer.resultLockMutex.ReleaseMutex();
             }
             return null;
         }
@@ -205,7 +210,9 @@ namespace CatChecker.TestTier
                 testQueue = _testTierBuilder.getTestRunQueue();
                 
                 //clear result list by starting a new test-run
+                TestTierServer.resultLockMutex.WaitOne();
                 this._recievedTestResults.Clear();
+                TestTierServer.resultLockMutex.ReleaseMutex();
 
                 //start test prozesses on dedicated ports - create additional dedicated dispatchers for incomming connections
 
@@ -302,8 +309,10 @@ namespace CatChecker.TestTier
             dispatcherListLockMutex.ReleaseMutex();
 
             //kill all running test proceses
+            runningTestprozessMutex.WaitOne();
             Process[] procList = new Process[this._runningTestProcesses.Count + 1];
             this._runningTestProcesses.CopyTo(procList);
+            runningTestprozessMutex.ReleaseMutex();
 
             //we enumerate over a copy of the original list to not have changes within the list during enumeration
             foreach (Process proc in procList)
@@ -321,8 +330,11 @@ namespace CatChecker.TestTier
                 }
             }
 
-            //clear test process list
+            //release and clear test process list
             runningTestprozessMutex.WaitOne();
+            foreach (Process proc in _runningTestProcesses) {
+                proc.Dispose();
+            }
             _runningTestProcesses.Clear();
             runningTestprozessMutex.ReleaseMutex();
         }
