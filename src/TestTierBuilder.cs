@@ -107,8 +107,6 @@ namespace CatChecker.TestTier
         //helper method to access a tree-build item in the test tier by its ID - 2nd the nodes are iterrated by recursive call
         public TestTierConfigurationEntry getItemFromBuildById(int id, TestTierConfigurationEntry rootNode)
         {
-            TestTierConfigurationEntry res = null;
-
             if (rootNode.testID == id) {
                 return rootNode;
             } else {
@@ -118,7 +116,7 @@ namespace CatChecker.TestTier
                 }
             }
 
-            return res;
+            return null;
         }
         //method to access the complete startup queue
         public Queue<TestTierConfigurationEntry> getTestRunQueue() 

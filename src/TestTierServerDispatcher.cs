@@ -124,7 +124,7 @@ namespace CatChecker.TestTier
 
                 TestTierServerProtocolServiceDataUnit resultSdu = new TestTierServerProtocolServiceDataUnit();
                 resultSdu.protocolCommand = TestTierServerProtocol.protocolCommands.TESTCONFIG;
-                resultSdu.data = _server.getTestConfigurationById((Convert.ToInt32(sdu.data.ToString())))?.Clone();
+                resultSdu.data = _server.getTestConfigurationById(Convert.ToInt32(sdu.data.ToString()))?.Clone();
 
                 //check if requested test data are avaible
                 if (resultSdu.data == null || ((TestTierConfigurationEntry)resultSdu.data).testID == 0) {
