@@ -36,7 +36,7 @@ namespace CatChecker.TestTier
         //TCP listening thread
         Thread _tcpT = null;
 
-        //mutual exclusion for test result list
+        //mutual exclusion for running test process list
         public static Mutex runningTestprozessMutex = new Mutex();
         //mutual exclusion for result list
         public static Mutex resultLockMutex = new Mutex();
@@ -251,7 +251,6 @@ namespace CatChecker.TestTier
         public void startTestProzessor(int testID) 
         {
             //run framework based test-executor
-            System.Diagnostics.Process proc = new System.Diagnostics.Process();
             ProcessStartInfo pInfo = new ProcessStartInfo();
 
             //Set path to test-prozessor executable
@@ -267,7 +266,7 @@ namespace CatChecker.TestTier
             pInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
             //start process
-            proc = Process.Start(pInfo);
+            Process proc = Process.Start(pInfo);
 
             //register in runningTestProcesses list
             runningTestprozessMutex.WaitOne();
